@@ -119,12 +119,11 @@ namespace Valdenex.ServeriSky.Client.ViewModel
                 shouldUpdateUser = true;
             }
 
+            UserConfigService.WriteConfiguration(config);
+
+            // Runs only after the configuration is written, so the user check reads the saved value.
             if (shouldUpdateUser)
                 WvdConnectionService.ResetUser();
-
-            // Written after ResetUser, so the user check may read the previous configuration from
-            // disk.
-            UserConfigService.WriteConfiguration(config);
         }
     }
 }

@@ -1,0 +1,20 @@
+using System.Windows;
+
+namespace Valdenex.ServeriSky.Client.View
+{
+    public partial class OptionsWindow : Window
+    {
+        public OptionsWindow()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Click is raised before the button's command runs, and the command still runs on the closed window.
+        /// </summary>
+        private void OnClose(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
