@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Microsoft.Win32;
 using Valdenex.ServeriSky.Client.Configuration;
 using Valdenex.ServeriSky.Client.Properties;
@@ -10,7 +11,7 @@ namespace Valdenex.ServeriSky.Client.Tests
     public class ProgramFilesTests
     {
         [Fact]
-        public void ShippedConfigs_AndConnectionTemplates_Load()
+        public void ShippedConfigs_ConnectionTemplates_AndHelp_Load()
         {
             var config = ClientConfig.GetConfiguration();
             Assert.True(Uri.IsWellFormedUriString(config.IntegrationAgentInstallerUri, UriKind.Absolute));
@@ -21,6 +22,8 @@ namespace Valdenex.ServeriSky.Client.Tests
 
             Assert.Contains("full address:s:", Resources.WvdArmConnectionTemplate);
             Assert.Contains("full address:s:", Resources.WvdArmPilotConnectionTemplate);
+
+            Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help.pdf")));
         }
 
         [Fact]
