@@ -4,9 +4,7 @@
 //   GET  /api/echo?text= the text and the client its bearer token was issued to
 // Start it with: dotnet run --project stubs/TokenService -- --urls http://127.0.0.1:5080 --ClientId example --ClientSecret secret
 using System.Collections.Concurrent;
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
@@ -20,14 +18,6 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     var form = await request.ReadFormAsync();
     string? id = form["client_id"];
     string? secret = form["client_secret"];
-    // A client may also send its credentials as Basic authentication, each part form-encoded.
-    var authorization = request.Headers.Authorization.ToString();
-    if (authorization.StartsWith("Basic "))
-    {
-        var credentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))).Split(':', 2);
-        id = WebUtility.UrlDecode(credentials[0]);
-        secret = credentials.Length > 1 ? WebUtility.UrlDecode(credentials[1]) : null;
-    }
     if (form["grant_type"] != "client_credentials" || id != clientId || secret != clientSecret)
     {
         return Results.Json(new { error = "invalid_client" }, statusCode: 400);
