@@ -218,26 +218,26 @@ namespace Valdenex.Common.HttpClient
             // dictionary carries the token between the 401 retries and supplies the cancellation
             // token to the renewal callback. The same pattern repeats in every request method
             // below.
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
-                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
-                                                                                 {
-                                                                                     // SetBearerToken writes the Authorization header
-                                                                                     // into DefaultRequestHeaders of the shared
-                                                                                     // HttpClient, so the token stays in place for later
-                                                                                     // requests on this instance.
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
-                                                                                 }
-
                                                                                  // The content is created again on each attempt,
                                                                                  // because an HttpContent sent once cannot be reused
                                                                                  // for the next send.
-                                                                                 return await m_HttpClient.PostAsync(requestUri, contentCreator(), cToken).ConfigureAwait(false);
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = contentCreator() };
+                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
+                                                                                 {
+                                                                                     // The token goes on this request alone, since the
+                                                                                     // shared HttpClient's default headers are read by
+                                                                                     // concurrent calls.
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                 }
+
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             // This check runs only after all retries and renewals are used up. A final failure
             // status then becomes an HttpRequestException.
@@ -252,21 +252,22 @@ namespace Valdenex.Common.HttpClient
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
 
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
-                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
-                                                                                 {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
-                                                                                 }
-
                                                                                  // A new content instance is created per attempt for
                                                                                  // the same reason as in the non-generic PostAsync.
-                                                                                 return await m_HttpClient.PostAsync(requestUri, contentCreator(), cToken).ConfigureAwait(false);
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = contentCreator() };
+                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
+                                                                                 {
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                 }
+
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             // The typed overloads always require success before they deserialize.
             response.EnsureSuccessStatusCode();
@@ -287,19 +288,20 @@ namespace Valdenex.Common.HttpClient
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
 
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
                                                                                  if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
                                                                                  {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
                                                                                  }
 
-                                                                                 return await m_HttpClient.GetAsync(requestUri, cToken).ConfigureAwait(false);
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             if (ensureSuccess) response.EnsureSuccessStatusCode();
 
@@ -312,19 +314,20 @@ namespace Valdenex.Common.HttpClient
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
 
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
                                                                                  if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
                                                                                  {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
                                                                                  }
 
-                                                                                 return await m_HttpClient.GetAsync(requestUri, cToken).ConfigureAwait(false);
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             response.EnsureSuccessStatusCode();
 
@@ -343,19 +346,20 @@ namespace Valdenex.Common.HttpClient
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
 
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Put, requestUri) { Content = contentCreator() };
                                                                                  if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
                                                                                  {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
                                                                                  }
 
-                                                                                 return await m_HttpClient.PutAsync(requestUri, contentCreator(), cToken).ConfigureAwait(false);
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             if (ensureSuccess) response.EnsureSuccessStatusCode();
 
@@ -367,22 +371,24 @@ namespace Valdenex.Common.HttpClient
         public async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> requestMessageCreator, bool ensureSuccess, CancellationToken cancellationToken)
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
-                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
-                                                                                 {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
-                                                                                 }
-
                                                                                  // The request message is built again for each
                                                                                  // attempt, because HttpClient does not allow the
                                                                                  // same HttpRequestMessage to be sent twice.
-                                                                                 return await m_HttpClient.SendAsync(requestMessageCreator(), cToken).ConfigureAwait(false);
+                                                                                 var request = requestMessageCreator();
+                                                                                 // An Authorization header that the caller set is kept.
+                                                                                 if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null && request.Headers.Authorization == null)
+                                                                                 {
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                 }
+
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             if (ensureSuccess) response.EnsureSuccessStatusCode();
 
@@ -401,19 +407,20 @@ namespace Valdenex.Common.HttpClient
         {
             Token token = this.ClientTokenFactory?.GetToken(m_HttpClient, m_ClientAuthentication, cancellationToken);
 
-            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async () => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
+            HttpResponseMessage response = await m_RetryPolicy.ExecuteAsync(async retryToken => await m_AuthenticationPolicy.ExecuteAsync(async (context, cToken) =>
                                                                              {
+                                                                                 var request = new HttpRequestMessage(HttpMethod.Delete, requestUri);
                                                                                  if (context.TryGetValue(ACCESS_TOKEN_KEY, out var existingToken) && existingToken != null)
                                                                                  {
-                                                                                     m_HttpClient.SetBearerToken(((Token)existingToken).AccessToken);
+                                                                                     request.SetBearerToken(((Token)existingToken).AccessToken);
                                                                                  }
 
-                                                                                 return await m_HttpClient.DeleteAsync(requestUri, cToken).ConfigureAwait(false);
+                                                                                 return await m_HttpClient.SendAsync(request, cToken).ConfigureAwait(false);
                                                                              }, new Dictionary<string, object>()
                                                                              {
                                                                                  {ACCESS_TOKEN_KEY, token},
                                                                                  {CANCELLATION_TOKEN_KEY, cancellationToken}
-                                                                             }, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                                                                             }, retryToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
 
             if (ensureSuccess) response.EnsureSuccessStatusCode();
 

@@ -24,16 +24,20 @@ namespace Valdenex.Common.HttpClient
         public virtual Token GetToken(ClientAuthentication clientAuthentication, CancellationToken cancellationToken)
         {
             // Only the first call asks the source; later calls return the same Token until
-            // RenewToken replaces it.
-            if (m_Token == null)
+            // RenewToken replaces it. The lock is RenewToken's, so a renewed token is not
+            // overwritten by a first fetch.
+            lock (m_Lock)
             {
-                m_Token = new Token
+                if (m_Token == null)
                 {
-                    AccessToken = m_TokenSource(false),
-                };
-            }
+                    m_Token = new Token
+                    {
+                        AccessToken = m_TokenSource(false),
+                    };
+                }
 
-            return m_Token;
+                return m_Token;
+            }
         }
 
         /// <summary>

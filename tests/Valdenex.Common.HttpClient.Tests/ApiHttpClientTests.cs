@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -123,6 +124,51 @@ namespace Valdenex.Common.HttpClient.Tests
                 var refused = await client.SendAsync(() => new HttpRequestMessage(HttpMethod.Get, "items/1"), false, CancellationToken.None);
                 Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
                 Assert.Equal(new[] { "renewed-1", "renewed-2", "renewed-3" }, server.Requests.Skip(2).Select(r => r.Headers.Authorization.Parameter));
+            }
+        }
+
+        [Fact]
+        public async Task ConcurrentCalls_EachSendTheirOwnToken()
+        {
+            var tokenFactory = new BearerTokenFactory(renew => renew ? "renewed" : "first");
+            var server = new ServerHandler((request, body) => new HttpResponseMessage(HttpStatusCode.OK));
+            using (var factory = new ApiHttpClientFactory())
+            {
+                var client = factory.GetClient(BASE_ADDRESS, server, new ApiHttpClientPolicy(), tokenFactory, new ClientAuthentication());
+                Task<HttpResponseMessage> second = null;
+
+                // The second call renews the token and is sent while the first still builds its content.
+                await client.PostAsync("first", () =>
+                {
+                    tokenFactory.RenewToken(null, CancellationToken.None);
+                    second = client.PostAsync("second", () => new StringContent("b"), CancellationToken.None);
+                    return new StringContent("a");
+                }, CancellationToken.None);
+                await second;
+
+                Assert.Equal(new[] { "b renewed", "a first" }, server.Requests.Select((r, i) => $"{server.Bodies[i]} {r.Headers.Authorization.Parameter}"));
+            }
+        }
+
+        [Fact]
+        public async Task CallersCancellation_EndsTheWaitBeforeARetry()
+        {
+            using (var cancellation = new CancellationTokenSource())
+            using (var factory = new ApiHttpClientFactory())
+            {
+                var server = new ServerHandler((request, body) =>
+                {
+                    cancellation.CancelAfter(200);
+                    return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+                });
+                var client = factory.GetClient(BASE_ADDRESS, server, new ApiHttpClientPolicy { MaxRetries = 1 });
+                var watch = Stopwatch.StartNew();
+
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.GetAsync("items", cancellation.Token));
+
+                // The wait before the first retry is two seconds.
+                Assert.InRange(watch.Elapsed, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+                Assert.Single(server.Requests);
             }
         }
 
