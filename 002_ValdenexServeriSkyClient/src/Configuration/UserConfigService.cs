@@ -66,7 +66,7 @@ namespace Valdenex.ServeriSky.Client.Configuration {
 
         private static UserConfig CreateDefaultConfig() {
             var defaultConfig = new UserConfig {
-                UpdateLevel = UPDATE_NO_THANK_YOU,
+                UpdateLevel = m_IsPrivatePilot ? UPDATE_YES_DO_IT : UPDATE_NO_THANK_YOU,
                 AutoStart = false,
                 SisVersion = SIS_VERSION_PRODUCTION
             };

@@ -84,7 +84,8 @@ namespace Valdenex.ServeriSky.Client.Services
                 {
                     m_InstallPath = key?.GetValue("InstallPath", string.Empty) as string;
                 }
-                if (m_InstallPath == null)
+                // A key without the value gives an empty path, so the 32-bit key is tried then too.
+                if (string.IsNullOrEmpty(m_InstallPath))
                 {
                     using (var key = Registry.LocalMachine.OpenSubKey(@"Software\WOW6432Node\Valdenex AS\Valdenex Plenario Integration Agent", false))
                     {

@@ -82,6 +82,12 @@ namespace Valdenex.ServeriSky.Client.Services
 
         public string ExportShortcut(string path, int updateLevel, bool overWrite = false)
         {
+            // Without this session's private pilot file the release connection is used, as for a
+            // level that is never stored.
+            if (updateLevel == (int) UpdateLevel.PrivatePilot && m_DownloadedPrivatePilotRdpFile == null)
+            {
+                updateLevel = (int) UpdateLevel.AvailableRelease;
+            }
             var shortcutName = ResolveRdpFileName(updateLevel, path);
             try
             {
