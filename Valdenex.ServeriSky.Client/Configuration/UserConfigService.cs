@@ -24,8 +24,8 @@ namespace Valdenex.ServeriSky.Client.Configuration {
             m_ConfigFile = Path.Combine(appDataFolder, "config.json");
         }
 
-        private const int UPDATE_NO_THANK_YOU = 0;
-        private const int UPDATE_YES_DO_IT = 2;
+        private const int UPDATE_LEVEL_RELEASE = (int)UpdateLevel.AvailableRelease;
+        private const int UPDATE_LEVEL_PRIVATE_PILOT = (int)UpdateLevel.PrivatePilot;
         private const int SIS_VERSION_PRODUCTION = 2;
 
         /// <summary>
@@ -46,12 +46,12 @@ namespace Valdenex.ServeriSky.Client.Configuration {
 
                     // Pilot mode overrides whatever level the file holds, but only in memory.
                     if (m_IsPrivatePilot && userConfig != null) {
-                        userConfig.UpdateLevel = UPDATE_YES_DO_IT;
+                        userConfig.UpdateLevel = UPDATE_LEVEL_PRIVATE_PILOT;
                     }
                 }
                 else {
                     userConfig = new UserConfig {
-                        UpdateLevel = m_IsPrivatePilot ? UPDATE_YES_DO_IT : UPDATE_NO_THANK_YOU,
+                        UpdateLevel = m_IsPrivatePilot ? UPDATE_LEVEL_PRIVATE_PILOT : UPDATE_LEVEL_RELEASE,
                         AutoStart = false,
                         SisVersion = SIS_VERSION_PRODUCTION
                     };
@@ -66,7 +66,7 @@ namespace Valdenex.ServeriSky.Client.Configuration {
 
         private static UserConfig CreateDefaultConfig() {
             var defaultConfig = new UserConfig {
-                UpdateLevel = m_IsPrivatePilot ? UPDATE_YES_DO_IT : UPDATE_NO_THANK_YOU,
+                UpdateLevel = m_IsPrivatePilot ? UPDATE_LEVEL_PRIVATE_PILOT : UPDATE_LEVEL_RELEASE,
                 AutoStart = false,
                 SisVersion = SIS_VERSION_PRODUCTION
             };
@@ -80,8 +80,8 @@ namespace Valdenex.ServeriSky.Client.Configuration {
         public static void WriteConfiguration(UserConfig config) {
             try {
                 // never persist the private pilot update level
-                if (config.UpdateLevel == UPDATE_YES_DO_IT) {
-                    config.UpdateLevel = UPDATE_NO_THANK_YOU;
+                if (config.UpdateLevel == UPDATE_LEVEL_PRIVATE_PILOT) {
+                    config.UpdateLevel = UPDATE_LEVEL_RELEASE;
                 }
 
                 File.WriteAllText(m_ConfigFile, JsonConvert.SerializeObject(config));

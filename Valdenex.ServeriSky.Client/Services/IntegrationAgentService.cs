@@ -61,7 +61,7 @@ namespace Valdenex.ServeriSky.Client.Services
             });
         }
 
-        public bool IsRunnning()
+        public bool IsRunning()
         {
             return Process.GetProcessesByName(AGENT_EXECUTABLE).Where(x => x.SessionId == Process.GetCurrentProcess().SessionId).Any();
         }

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Valdenex.Common.HttpClient;
 using Valdenex.Common.HttpClient.Entites;
 using Valdenex.Common.HttpClient.Interface;
 using Newtonsoft.Json;
@@ -37,7 +36,7 @@ namespace Valdenex.ServeriSky.Client.Services
                 MaxRetries = 3,
                 TimeoutInSeconds = 20
             };
-            m_HttpClient = ClientFactory.Factory.GetClient(new Uri(Valdenex.ServeriSky.Client.Properties.Settings.Default.ConfigUri), httpClientPolicy);
+            m_HttpClient = ClientFactory.Factory.GetClient(new Uri(Settings.Default.ConfigUri), httpClientPolicy);
             m_ProfilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Valdenex AS\Server i SKY Launcher");
             if (!Directory.Exists(m_ProfilePath))
             {
@@ -47,8 +46,8 @@ namespace Valdenex.ServeriSky.Client.Services
 
         public async Task Initialize()
         {
-            m_DownloadedRdpFile = await GetRdpFile($"wvd/b9a9b295-2c18-4ec2-362d-08d8fd6f2c4b.rdp", App.CancellationTokenSource.Token);
-            m_DownloadedPilotRdpFile = await GetRdpFile($"wvd/2953abdd-364d-4d43-362e-08d8fd6f2c4b.rdp", App.CancellationTokenSource.Token);
+            m_DownloadedRdpFile = await GetRdpFile("wvd/b9a9b295-2c18-4ec2-362d-08d8fd6f2c4b.rdp", App.CancellationTokenSource.Token);
+            m_DownloadedPilotRdpFile = await GetRdpFile("wvd/2953abdd-364d-4d43-362e-08d8fd6f2c4b.rdp", App.CancellationTokenSource.Token);
             var userSettings = UserConfigService.ReadConfiguration();
             if (userSettings.CustomerNumber == null || userSettings.CustomerNumber <= 0)
             {
@@ -71,13 +70,13 @@ namespace Valdenex.ServeriSky.Client.Services
         {
             if (updateLevel == (int)UpdateLevel.Pilot)
             {
-                return Path.Combine(path, $"2953abdd-364d-4d43-362e-08d8fd6f2c4b.rdp");
+                return Path.Combine(path, "2953abdd-364d-4d43-362e-08d8fd6f2c4b.rdp");
             }
             if (updateLevel == (int) UpdateLevel.PrivatePilot)
             {
                 return Path.Combine(path, m_PrivatePilotFileName );
             }
-            return Path.Combine(path, $"b9a9b295-2c18-4ec2-362d-08d8fd6f2c4b.rdp");
+            return Path.Combine(path, "b9a9b295-2c18-4ec2-362d-08d8fd6f2c4b.rdp");
         }
 
         public string ExportShortcut(string path, int updateLevel, bool overWrite = false)
@@ -207,7 +206,7 @@ namespace Valdenex.ServeriSky.Client.Services
                     m_MsrdcErrorDetectorService.Start();
                 }
             }
-            TelemetryService.Client.TrackEvent("connect-to-sis", new System.Collections.Generic.Dictionary<string, string>() { { "UpdateLevel", userSettings.UpdateLevel == 1 ? "Pilot" : (userSettings.UpdateLevel == 2 ? "PrivatPilot" : "RTM" ) } });
+            TelemetryService.Client.TrackEvent("connect-to-sis", new System.Collections.Generic.Dictionary<string, string>() { { "UpdateLevel", userSettings.UpdateLevel == (int)UpdateLevel.Pilot ? "Pilot" : (userSettings.UpdateLevel == (int)UpdateLevel.PrivatePilot ? "PrivatPilot" : "RTM" ) } });
         }
 
         public void KillMsrdc()

@@ -44,7 +44,7 @@ namespace Valdenex.ServeriSky.Client.View
         /// </summary>
         private void OnActivated(object sender, System.EventArgs e)
         {
-            m_IntegrationAgentButton.IsEnabled = !m_IntegrationAgentService.IsRunnning();
+            m_IntegrationAgentButton.IsEnabled = !m_IntegrationAgentService.IsRunning();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Valdenex.ServeriSky.Client.ViewModel
             var userConfig = UserConfigService.ReadConfiguration();
             // "Privat Pilot" is offered only when it is already the stored level, keeping the
             // index-based UpdateLevel within Items.
-            if (userConfig.UpdateLevel == 2)
+            if (userConfig.UpdateLevel == (int)Configuration.UpdateLevel.PrivatePilot)
             {
                 Items.Add("Privat Pilot");
             }
@@ -81,7 +81,7 @@ namespace Valdenex.ServeriSky.Client.ViewModel
 
             // Levels 2 and up are never written here, so picking "Privat Pilot" keeps the stored
             // level unchanged.
-            if (config.UpdateLevel != UpdateLevel && UpdateLevel < 2)
+            if (config.UpdateLevel != UpdateLevel && UpdateLevel < (int)Configuration.UpdateLevel.PrivatePilot)
             {
                 config.UpdateLevel = UpdateLevel;
                 UserConfigService.DeactivatePrivatePilot();
