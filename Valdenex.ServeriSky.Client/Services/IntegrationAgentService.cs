@@ -17,7 +17,7 @@ namespace Valdenex.ServeriSky.Client.Services
 
         static IntegrationAgentService()
         {
-            GetInstallPath();
+            ReadInstallPath();
         }
 
         public async Task Install()
@@ -30,7 +30,7 @@ namespace Valdenex.ServeriSky.Client.Services
                     var proc = Process.Start(msiFile);
                     proc?.WaitForExit();
                 });
-                GetInstallPath();
+                ReadInstallPath();
                 await Launch();
             }
             catch (Exception ex)
@@ -76,7 +76,7 @@ namespace Valdenex.ServeriSky.Client.Services
             return Path.Combine(m_InstallPath, $"{AGENT_EXECUTABLE}.exe");
         }
 
-        private static void GetInstallPath()
+        private static void ReadInstallPath()
         {
             try
             {
