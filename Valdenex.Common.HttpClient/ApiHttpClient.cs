@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using IdentityModel.Client;
@@ -20,7 +19,7 @@ using Polly.Wrap;
 namespace Valdenex.Common.HttpClient
 {
     /// <summary>
-    /// Wrapper for <typeparamref name="HttpClient"/>
+    /// Wrapper for <see cref="System.Net.Http.HttpClient"/>
     /// </summary>
     public class ApiHttpClient : IApiHttpClient, IDisposable
     {
@@ -36,9 +35,9 @@ namespace Valdenex.Common.HttpClient
         public IClientTokenFactory ClientTokenFactory { get; internal set; }
 
         /// <summary>
-        /// Initialize <typeparamref name="ApiHttpClient"/>
+        /// Initialize <see cref="ApiHttpClient"/>
         /// </summary>
-        /// <param name="apiHttpClientPolicy">Policies for <typeparamref name="ApiHttpClient"/> <paramref name="apiHttpClientPolicy"/></param>
+        /// <param name="apiHttpClientPolicy">Policies for <see cref="ApiHttpClient"/> <paramref name="apiHttpClientPolicy"/></param>
         protected ApiHttpClient(ApiHttpClientPolicy apiHttpClientPolicy)
         {
             // A null policy falls back to the defaults of ApiHttpClientPolicy.
@@ -50,10 +49,10 @@ namespace Valdenex.Common.HttpClient
         }
 
         /// <summary>
-        /// Initialize <typeparamref name="ApiHttpClient"/>
+        /// Initialize <see cref="ApiHttpClient"/>
         /// </summary>
         /// <param name="baseAddress">The base address for HTTP client</param>
-        /// <param name="apiHttpClientPolicy">Policies for <typeparamref name="ApiHttpClient"/></param>
+        /// <param name="apiHttpClientPolicy">Policies for <see cref="ApiHttpClient"/></param>
         /// <param name="defaultRequestHeaders">Default HTTP request headers for all client requests</param>
         internal ApiHttpClient(Uri baseAddress, ApiHttpClientPolicy apiHttpClientPolicy, IDictionary<string, IEnumerable<string>> defaultRequestHeaders = null)
             : this(baseAddress, null, apiHttpClientPolicy, defaultRequestHeaders)
@@ -61,11 +60,11 @@ namespace Valdenex.Common.HttpClient
         }
 
         /// <summary>
-        /// Initialize <typeparamref name="ApiHttpClient"/>
+        /// Initialize <see cref="ApiHttpClient"/>
         /// </summary>
         /// <param name="baseAddress">The base address for HTTP client</param>
-        /// <param name="httpMessageHandler">The default <typeparamref name="HttpMessageHandler"/> for handler all request and response messages</param>
-        /// <param name="apiHttpClientPolicy">Policies for <typeparamref name="ApiHttpClient"/></param>
+        /// <param name="httpMessageHandler">The default <see cref="HttpMessageHandler"/> for handling all request and response messages</param>
+        /// <param name="apiHttpClientPolicy">Policies for <see cref="ApiHttpClient"/></param>
         /// <param name="defaultRequestHeaders">Default HTTP request headers for all client requests</param>
         internal ApiHttpClient(Uri baseAddress, HttpMessageHandler httpMessageHandler, ApiHttpClientPolicy apiHttpClientPolicy, IDictionary<string, IEnumerable<string>> defaultRequestHeaders = null)
             : this(apiHttpClientPolicy)

@@ -28,13 +28,12 @@ namespace Valdenex.Common.HttpClient
         {
             // GetOrAdd may run the factory delegate more than once under contention, but only one
             // resulting client is stored and returned to every caller.
-            var apiClient = m_CachedClients.GetOrAdd(baseAddress, uri => new ApiHttpClient(uri, httpMessageHandler, apiHttpClientPolicy, defaultRequestHeaders));
-            return apiClient;
+            return m_CachedClients.GetOrAdd(baseAddress, uri => new ApiHttpClient(uri, httpMessageHandler, apiHttpClientPolicy, defaultRequestHeaders));
         }
 
         public IApiHttpClient GetClient(Uri baseAddress, ApiHttpClientPolicy apiHttpClientPolicy, IClientTokenFactory clientTokenFactory, ClientAuthentication clientAuthentication, IDictionary<string, IEnumerable<string>> defaultRequestHeaders = null)
         {
-            var apiClient = m_CachedClients.GetOrAdd(baseAddress, uri =>
+            return m_CachedClients.GetOrAdd(baseAddress, uri =>
             {
                 // Token factory and authentication are set before the client is published to the
                 // cache, so no caller receives a client without them.
@@ -45,13 +44,11 @@ namespace Valdenex.Common.HttpClient
 
                 return client;
             });
-
-            return apiClient;
         }
 
         public IApiHttpClient GetClient(Uri baseAddress, HttpMessageHandler httpMessageHandler, ApiHttpClientPolicy apiHttpClientPolicy, IClientTokenFactory clientTokenFactory, ClientAuthentication clientAuthentication, IDictionary<string, IEnumerable<string>> defaultRequestHeaders = null)
         {
-            var apiClient = m_CachedClients.GetOrAdd(baseAddress, uri =>
+            return m_CachedClients.GetOrAdd(baseAddress, uri =>
             {
                 var client = new ApiHttpClient(uri, httpMessageHandler, apiHttpClientPolicy, defaultRequestHeaders)
                     { ClientTokenFactory = clientTokenFactory };
@@ -60,8 +57,6 @@ namespace Valdenex.Common.HttpClient
 
                 return client;
             });
-
-            return apiClient;
         }
 
         /// <summary>

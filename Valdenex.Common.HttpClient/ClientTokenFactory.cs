@@ -81,7 +81,7 @@ namespace Valdenex.Common.HttpClient
                         throw new HttpRequestException($"{m_Configuration.Authority}/connect/token returned status code: {result.HttpStatusCode} - {result.HttpErrorReason}.");
                     }
 
-                    return new Token() {AccessToken = result.AccessToken, IdentityToken = result.IdentityToken, RefreshToken = result.RefreshToken};
+                    return new Token {AccessToken = result.AccessToken, IdentityToken = result.IdentityToken, RefreshToken = result.RefreshToken};
                 });
         }
 

@@ -21,7 +21,7 @@ namespace Valdenex.Common.HttpClient.Interface
         /// <summary>
         /// Sets the authentication details e.g. client_id, client_secret and scope
         /// </summary>
-        /// <param name="clientAuthentication">The client authentication deties</param>
+        /// <param name="clientAuthentication">The client authentication details</param>
         void SetAuthentication(ClientAuthentication clientAuthentication);
 
         /// <summary>

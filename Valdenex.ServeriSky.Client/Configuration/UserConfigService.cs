@@ -65,12 +65,11 @@ namespace Valdenex.ServeriSky.Client.Configuration {
         }
 
         private static UserConfig CreateDefaultConfig() {
-            var defaultConfig = new UserConfig {
+            return new UserConfig {
                 UpdateLevel = m_IsPrivatePilot ? UPDATE_LEVEL_PRIVATE_PILOT : UPDATE_LEVEL_RELEASE,
                 AutoStart = false,
                 SisVersion = SIS_VERSION_PRODUCTION
             };
-            return defaultConfig;
         }
 
         /// <summary>

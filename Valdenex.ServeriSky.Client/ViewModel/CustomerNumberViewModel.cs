@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Controls;
 using Valdenex.ServeriSky.Client.Commands;
 using Valdenex.ServeriSky.Client.Configuration;
 using Valdenex.ServeriSky.Client.Services;
@@ -41,7 +40,7 @@ namespace Valdenex.ServeriSky.Client.ViewModel
                 var config = UserConfigService.ReadConfiguration();
                 // Random.Next excludes its upper bound, so the next prompt falls 7 to 14 days from
                 // now.
-                config.NextCheckCustomerNumber = DateTime.Now.AddDays((double)new Random().Next(7, 15));
+                config.NextCheckCustomerNumber = DateTime.Now.AddDays(new Random().Next(7, 15));
                 TelemetryService.Client.TrackEvent("PostponedCustomerNumberRegistration");
                 UserConfigService.WriteConfiguration(config);
             }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Controls;
 using Valdenex.ServeriSky.Client.Commands;
 using Valdenex.ServeriSky.Client.Configuration;
 using Valdenex.ServeriSky.Client.Services;
